@@ -48,7 +48,7 @@ internal sealed class CompactQuoteTime // exposes parsed time display segments.
     internal string Text => prefix + time + suffix;
 
     // Returns the text before, the time and the text after; when kept together, the time and its punctuation are bound with word joiners.
-    internal (string Prev, string Time, string Next) DisplayParts(bool keepTogether)
+    internal (string prefix, string time, string suffix) DisplayParts(bool keepTogether)
         => keepTogether ? (before + Join(prefix) + (prefix.Length > 0 ? "\u2060" : ""),
             Join(time), (suffix.Length > 0 ? "\u2060" : "") + Join(suffix) + after)
         : (before + prefix, time, suffix + after);

@@ -96,7 +96,16 @@ public sealed class Catalogues
     // Wraps an offset minute into the range of a pool's quotes.
     public static int Index(int count, long minute, int display) => (int)(
         ((minute + Math.Max(0, display)) % Math.Max(1, count) + Math.Max(1, count)) % Math.Max(1, count)); // maps offset time to a loop.
-    public (Quote? Translation, string Message) Translate(Quote q, string locale, string minute, Preferences p) // resolves bilingual display state or its localized readiness message.
+    public (Quote? quote, string language) Select(DateTimeOffset now, Preferences p, int display) // picks one display's quote for the minute.
+    { var languages = p.Languages.Where(Locales.Contains).ToArray(); // ignores locales without a catalogue.
+        if (languages.Length == 0) languages = [SystemLocale]; // follows the interface language.
+        var minute = now.ToString("HH:mm", CultureInfo.InvariantCulture); // keeps the offset that now carries.
+        var pool = languages.SelectMany(l => (Get(l).GetValueOrDefault(minute) ?? []).Where(q => !p.Safe || q.sfw)
+            .Select(q => (q, l))).ToArray(); // pools every chosen language.
+        if (pool.Length == 0) return (new Quote(null!, "", "", "", "", "", true), languages[0]); // lets the passage show the minute itself.
+        var (quote, language) = pool[Index(pool.Length, now.ToUnixTimeSeconds() / 60, display)]; // gives each monitor another quote.
+        return (quote, language); }
+    public (Quote? quote, string notice) Translate(Quote q, string locale, string minute, Preferences p) // resolves bilingual display state or its localized readiness message.
     { if (!p.Bilingual) return (null, "");
         if (!Locales.Contains(p.Translation))
             return (null, Text("bilingual_select_prompt"));

@@ -103,8 +103,7 @@ public sealed class Catalogues
         var pool = languages.SelectMany(l => (Get(l).GetValueOrDefault(minute) ?? []).Where(q => !p.Safe || q.sfw)
             .Select(q => (q, l))).ToArray(); // pools every chosen language.
         if (pool.Length == 0) return (new Quote(null!, "", "", "", "", "", true), languages[0]); // lets the passage show the minute itself.
-        var (quote, language) = pool[Index(pool.Length, now.ToUnixTimeSeconds() / 60, display)]; // gives each monitor another quote.
-        return (quote, language); }
+        return pool[Index(pool.Length, now.ToUnixTimeSeconds() / 60, display)]; } // gives each monitor another quote.
     public (Quote? quote, string notice) Translate(Quote q, string locale, string minute, Preferences p) // resolves bilingual display state or its localized readiness message.
     { if (!p.Bilingual) return (null, "");
         if (!Locales.Contains(p.Translation))

@@ -31,7 +31,8 @@ public sealed class ClockSurface : Canvas {
     private readonly Rectangle progress = new();
     private readonly Canvas effects = new();
     private readonly Random effectRandom = new();
-    private readonly PhotoBackground photo;
+    private PhotoBackground photo;
+    private bool unloaded;
     private string effectKey = "";
     private GlassEffect? glass;
     private string minute = "";
@@ -62,8 +63,9 @@ public sealed class ClockSurface : Canvas {
         Children.Add(scene);
         Children.Add(progress);
         photo = new(display);
-        Loaded += (_, _) => CompositionTarget.Rendering += Frame;
-        Unloaded += (_, _) => { CompositionTarget.Rendering -= Frame; effects.Children.Clear(); patternLayer.Children.Clear(); photo.Dispose(); };
+        // Unloading clears the layers and releases the photo, so a later load rebuilds them.
+        Loaded += (_, _) => { if (unloaded) { photo = new(display); unloaded = false; } CompositionTarget.Rendering += Frame; };
+        Unloaded += (_, _) => { CompositionTarget.Rendering -= Frame; effects.Children.Clear(); patternLayer.Children.Clear(); effectKey = backgroundKey = ""; photo.Dispose(); unloaded = true; };
         // The glass bar needs rendering tier 2 (the tier sits in the upper 16 bits) and pixel
         // shader 3.0. If the shader fails to load with an IOException, glass stays null and the
         // plain rectangle bar is drawn instead.
@@ -134,7 +136,7 @@ public sealed class ClockSurface : Canvas {
         double patternZoom = Array.IndexOf(sizes, p.PatternSize) is < 0 ? 1 : double.Parse(p.PatternSize, CultureInfo.InvariantCulture);
         // This key lists every input the backdrop depends on. While a photo crossfade is running,
         // the backdrop is redrawn every frame anyway.
-        string currentBackground = $"{ActualWidth}|{ActualHeight}|{dark}|{accent}|{pattern}|{patternZoom}|{photo.Revision}|{p.ShowOriginalAttributions}";
+        string currentBackground = $"{ActualWidth}|{ActualHeight}|{dark}|{accent}|{p.Theme}|{background}|{pattern}|{patternZoom}|{photo.Revision}|{p.ShowOriginalAttributions}";
         if (currentBackground != backgroundKey || photo.Transitioning) {
             backdrop.Children.Clear();
             patternLayer.Children.Clear();
@@ -162,7 +164,7 @@ public sealed class ClockSurface : Canvas {
         }
         effects.Width = ActualWidth;
         effects.Height = ActualHeight;
-        string currentEffect = $"{ActualWidth}|{ActualHeight}|{p.Effect}|{dark}|{accent}|{background}";
+        string currentEffect = $"{ActualWidth}|{ActualHeight}|{p.Theme}|{p.Effect}|{dark}|{accent}|{background}";
         // Rebuilding restarts every particle animation, so the key leaves out anything that
         // changes per frame.
         if (effectKey != currentEffect) { BuildEffects(dark, accent); effectKey = currentEffect; }
@@ -329,8 +331,9 @@ public sealed class ClockSurface : Canvas {
                 default:
                     double fallDistance = p.Effect is "snow" ? ActualHeight + 20 : ActualHeight + 20;
                     int xMove = p.Effect is "snow" ? effectRandom.Next(-40, 41) : effectRandom.Next(-20, 21);
-                    item.RenderTransform = new TranslateTransform();
-                    var translate = (TranslateTransform)item.RenderTransform;
+                    var translate = new TranslateTransform();
+                    // Rain keeps its slant by falling inside a group after the rotation.
+                    item.RenderTransform = item.RenderTransform is RotateTransform slant ? new TransformGroup { Children = { slant, translate } } : translate;
                     double fallSpeed = 18 + effectRandom.NextDouble() * 38;
                     Duration fallDuration = TimeSpan.FromSeconds(p.Effect is "snow" ? Math.Max((ActualHeight + diameter * 4) / fallSpeed, 8) : Math.Max(ActualHeight / (260 + effectRandom.NextDouble() * 360), 1.2));
                     // Snow starts just above the top edge and ends just below the bottom, whatever

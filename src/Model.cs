@@ -63,8 +63,8 @@ public sealed class Catalogues
         .GetManifestResourceStream(String.Concat(ResourcePrefix[..^"locales.json".Length],
             name.Replace('/', '.').Replace('\\', '.'))) // maps the path onto a manifest resource name.
         ?? throw new InvalidDataException(name); // reports an absent bundled catalogue.
-    public static T Read<T>(string name) => JsonSerializer.Deserialize<T>(Open(name)) // hydrates bundled resources.
-        ?? throw new InvalidDataException(name); // treats corpus as unavailable.
+    public static T Read<T>(string name) { using var stream = Open(name); return JsonSerializer.Deserialize<T>(stream) // hydrates bundled resources.
+        ?? throw new InvalidDataException(name); } // treats corpus as unavailable.
     public readonly string[] Locales = Read<string[]>("locales.json"); // loads supported locales.
     public string SystemLocale => Resolve(CultureInfo.CurrentUICulture.Name, Locales); // chooses the closest bundled locale.
     // Maps a culture name to a bundled locale.
@@ -91,7 +91,7 @@ public sealed class Catalogues
         try { result = Read<Dictionary<string, Quote[]>>("Quotes/" + locale + ".json");
             if (result.Count == 0) throw new InvalidDataException(locale); // treats an empty corpus as damaged.
             cache[locale] = result; retry.Remove(locale); return result; } // remembers corpus state.
-        catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException) { retry[locale] = DateTime.UtcNow.AddSeconds(5); return new(); } } // defers recovery without corrupting display.
+        catch (Exception e) when (e is IOException or JsonException or InvalidDataException or UnauthorizedAccessException) { retry[locale] = DateTime.UtcNow.AddSeconds(5); return new(); } } // defers recovery without corrupting display.
     public bool RetryDue => retry.Values.Any(x => x <= DateTime.UtcNow); // lets the app retry a damaged translation asset when delayed.
     // Wraps an offset minute into the range of a pool's quotes.
     public static int Index(int count, long minute, int display) => (int)(

@@ -22,6 +22,9 @@ public class CatalogueTests
             Assert.All(catalogue.Values.SelectMany(x => x), q => Assert.True(q.first != null && q.time.Length > 0 && q.last != null, locale));
             Assert.Contains(catalogue["12:00"], q => q.sfw && noon.Contains(q.id));
         }
+        // A locale with no bundled catalogue gives an empty pool and waits before it is tried again.
+        Assert.Empty(data.Get("xx-XX"));
+        Assert.False(data.RetryDue);
     }
 
     [Fact]

@@ -282,12 +282,12 @@ public sealed class ClockSurface : Canvas {
         } else {
             // Without the shader, glass settings fall back to a full-height translucent fill that
             // grows from left to right.
-            bool legacyBottom = p.Progress is "background" or "glass-background" or "glass-foreground";
+            bool fullHeight = p.Progress is "background" or "glass-background" or "glass-foreground";
             progress.Width = ActualWidth * progressValue;
-            progress.Height = legacyBottom ? ActualHeight : 3;
-            progress.Fill = Appearance.Brush(legacyBottom ? progressColour : accent, legacyBottom ? .1 : .7);
-            SetTop(progress, p.Progress == "top" || legacyBottom ? 0 : ActualHeight - 3);
-            if (legacyBottom && scene.Children.Contains(passage)) { scene.Children.Remove(passage); Children.Add(passage); Panel.SetZIndex(passage, 2); }
+            progress.Height = fullHeight ? ActualHeight : 3;
+            progress.Fill = Appearance.Brush(fullHeight ? progressColour : accent, fullHeight ? .1 : .7);
+            SetTop(progress, p.Progress == "top" || fullHeight ? 0 : ActualHeight - 3);
+            if (fullHeight && scene.Children.Contains(passage)) { scene.Children.Remove(passage); Children.Add(passage); Panel.SetZIndex(passage, 2); }
         }
     }
 
@@ -355,14 +355,14 @@ public sealed class ClockSurface : Canvas {
         var words = value.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
         if (words.Length <= 2 || width <= 0) return value;
         static double measure(int start, int end, TextBlock style, string[] words) => new FormattedText(string.Join(" ", words, start, end - start), CultureInfo.CurrentCulture, style.FlowDirection, new Typeface(style.FontFamily, style.FontStyle, style.FontWeight, style.FontStretch), style.FontSize, Brushes.Black, 1).WidthIncludingTrailingWhitespace;
-        double roomy = measure(0, words.Length, style, words);
-        if (roomy <= width) return value;
+        double fullWidth = measure(0, words.Length, style, words);
+        if (fullWidth <= width) return value;
         // Memoised on (start word, lines left). A fresh memo is used per line count, because the
         // target width differs.
         static (double Cost, string Text)? Best(int start, int remaining, TextBlock style, string[] words, double width, double target, Dictionary<(int, int), (double Cost, string Text)?> memo) {
             if (remaining == 1) {
-                double value = measure(start, words.Length, style, words);
-                return value <= width ? (Math.Pow(value - target, 2), string.Join(" ", words, start, words.Length - start)) : null;
+                double lineWidth = measure(start, words.Length, style, words);
+                return lineWidth <= width ? (Math.Pow(lineWidth - target, 2), string.Join(" ", words, start, words.Length - start)) : null;
             }
             if (memo.TryGetValue((start, remaining), out var cached)) return cached;
             (double Cost, string Text)? best = null;
@@ -380,7 +380,7 @@ public sealed class ClockSurface : Canvas {
             return best;
         }
         for (int lines = 2; lines <= words.Length; lines++) {
-            double target = roomy / lines;
+            double target = fullWidth / lines;
             var memo = new Dictionary<(int, int), (double Cost, string Text)?>();
             var arranged = Best(0, lines, style, words, width, target, memo);
             if (arranged is not null) return arranged.Value.Text;

@@ -35,8 +35,8 @@ internal sealed class CompactQuoteTime // exposes parsed time display segments.
     {
         var match = Compact.Match(time);
         if (!match.Success) return null;
-        var components = Leading.Match(before);
-        var split = components.Success ? components.Index : before.Length;
+        var punctuation = Leading.Match(before);
+        var split = punctuation.Success ? punctuation.Index : before.Length;
         var trailing = locale.StartsWith("fr", StringComparison.Ordinal) ? FrenchTrailing : Trailing;
         var suffix = trailing.Match(after).Length;
         return new CompactQuoteTime(before[..split],

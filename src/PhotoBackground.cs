@@ -141,8 +141,8 @@ public sealed class PhotoBackground : IDisposable
                 var choices = queries[provider].Keys.Order().ToArray();
                 // A category that is not a query name makes the category rotate by minute, and the
                 // photo index then gets the minute divided by the category count.
-                bool deterministic = !queries[provider].ContainsKey(category);
-                var selected = deterministic ? choices[Catalogues.Index(choices.Length, minute, 0)] : category;
+                bool rotating = !queries[provider].ContainsKey(category);
+                var selected = rotating ? choices[Catalogues.Index(choices.Length, minute, 0)] : category;
                 string key = provider + "/" + selected;
                 if (!catalogues.TryGetValue(key, out var cached) || cached.Expires < DateTime.UtcNow)
                 {
@@ -153,7 +153,7 @@ public sealed class PhotoBackground : IDisposable
                     cached = (DateTime.UtcNow.AddHours(1), photos.OrderBy(x => x.Url, StringComparer.Ordinal).ToArray());
                     catalogues[key] = cached;
                 }
-                photo = cached.Photos[Catalogues.Index(cached.Photos.Length, deterministic ? minute / choices.Length : minute, display)];
+                photo = cached.Photos[Catalogues.Index(cached.Photos.Length, rotating ? minute / choices.Length : minute, display)];
             }
             using var response = await client.GetAsync(photo.Url, HttpCompletionOption.ResponseHeadersRead, token);
             response.EnsureSuccessStatusCode();

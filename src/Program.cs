@@ -124,14 +124,14 @@ public sealed class SaverWindow : Window
             var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
             timer.Tick += (_, _) =>
             {
-                var p = System.Windows.Forms.Cursor.Position;
+                var position = System.Windows.Forms.Cursor.Position;
                 // For the first second the cursor position is only recorded, so any jitter while
                 // the windows appear does not end the saver.
-                if ((DateTime.UtcNow - opened).TotalSeconds < 1) { initialMouse = p; return; }
-                initialMouse ??= p;
+                if ((DateTime.UtcNow - opened).TotalSeconds < 1) { initialMouse = position; return; }
+                initialMouse ??= position;
                 // Moves of up to 4 pixels on either axis are ignored; a move from (100, 100) to
                 // (105, 100) exits.
-                if (Math.Abs(p.X - initialMouse.Value.X) > 4 || Math.Abs(p.Y - initialMouse.Value.Y) > 4)
+                if (Math.Abs(position.X - initialMouse.Value.X) > 4 || Math.Abs(position.Y - initialMouse.Value.Y) > 4)
                     Application.Current.Shutdown();
             };
             timer.Start();

@@ -91,8 +91,7 @@ public sealed class ClockSurface : Canvas {
     }
 
     private ImageBrush Tile(string file, double w, double h, double opacity = 1) {
-        var brush = new ImageBrush(Image(file)) { TileMode = TileMode.Tile, ViewportUnits = BrushMappingMode.Absolute, Viewport = new(0, 0, w, h), Stretch = Stretch.Fill, Opacity = opacity };
-        return brush;
+        return new ImageBrush(Image(file)) { TileMode = TileMode.Tile, ViewportUnits = BrushMappingMode.Absolute, Viewport = new(0, 0, w, h), Stretch = Stretch.Fill, Opacity = opacity };
     }
 
     private void Fill(Brush brush) => backdrop.Children.Add(new Rectangle { Width = ActualWidth, Height = ActualHeight, Fill = brush });
@@ -329,7 +328,6 @@ public sealed class ClockSurface : Canvas {
                     if (p.Effect == "stars") item.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(.25, .95, new(TimeSpan.FromSeconds(2 + effectRandom.NextDouble() * 4))) { AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever });
                     break;
                 default:
-                    double fallDistance = p.Effect is "snow" ? ActualHeight + 20 : ActualHeight + 20;
                     int xMove = p.Effect is "snow" ? effectRandom.Next(-40, 41) : effectRandom.Next(-20, 21);
                     var translate = new TranslateTransform();
                     // Rain keeps its slant by falling inside a group after the rotation.
@@ -339,7 +337,7 @@ public sealed class ClockSurface : Canvas {
                     // Snow starts just above the top edge and ends just below the bottom, whatever
                     // its random start position. Rain travels one full height above its start
                     // position to height + 20 below it.
-                    translate.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(p.Effect is "snow" ? -top - diameter * 2 : -ActualHeight, p.Effect is "snow" ? ActualHeight - top + diameter * 2 : fallDistance, fallDuration) { RepeatBehavior = RepeatBehavior.Forever });
+                    translate.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(p.Effect is "snow" ? -top - diameter * 2 : -ActualHeight, p.Effect is "snow" ? ActualHeight - top + diameter * 2 : ActualHeight + 20, fallDuration) { RepeatBehavior = RepeatBehavior.Forever });
                     translate.BeginAnimation(TranslateTransform.XProperty, new DoubleAnimation(xMove, -xMove, fallDuration) { RepeatBehavior = RepeatBehavior.Forever });
                     break;
             }
@@ -397,9 +395,8 @@ public sealed class ClockSurface : Canvas {
             // Arabic locales are laid out right to left. Other locales are laid out left to right.
             FlowDirection direction = language.StartsWith("ar") ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
             bool outline = outlineForPhoto || outlineForPattern;
-            double outlineOffset = 12;
             var line = new TextBlock { TextWrapping = TextWrapping.Wrap, TextAlignment = fuzzy ? TextAlignment.Center : TextAlignment.Left, FontFamily = Appearance.Font(p.Theme, language, p.Font), FontSize = fontSize, Foreground = Appearance.Brush(foreground, p.Theme is "terminal" ? .8 : 1), FlowDirection = direction, LineHeight = fontSize * Appearance.Font(p.Theme, language, p.Font).LineSpacing * (p.Theme is "book" ? 1.35 : p.Theme is "festive" ? 1.25 : p.Theme is "terminal" ? 1.15 : 1), LineStackingStrategy = LineStackingStrategy.BlockLineHeight };
-            if (outline) line.Effect = new DropShadowEffect { Color = Appearance.Color(dark ? "#1c1c1c" : "#dfdfdf"), BlurRadius = outlineOffset, ShadowDepth = 0, Opacity = 1, RenderingBias = RenderingBias.Performance };
+            if (outline) line.Effect = new DropShadowEffect { Color = Appearance.Color(dark ? "#1c1c1c" : "#dfdfdf"), BlurRadius = 12, ShadowDepth = 0, Opacity = 1, RenderingBias = RenderingBias.Performance };
             string passageTime = string.IsNullOrEmpty(item.time) ? quoteMinute : item.time;
             (string first, string time, string last) content = (fuzzy ? "" : item.first, passageTime, fuzzy ? "" : item.last);
             var compact = CompactQuoteTime.Parse(content.first, content.time, content.last, language);
@@ -420,7 +417,7 @@ public sealed class ClockSurface : Canvas {
                 string author = p.ShowOriginalAttributions ? item.author_original ?? item.author : item.author;
                 // A "below" attribution shows the author alone when the title is hidden. Otherwise
                 // it joins the non-empty title and author with a comma.
-                string attribution = !fuzzy && p.QuoteAttribution == "below" ? p.HideTitle ? author : string.Join(", ", new[] { title, author }.WhereNonEmpty()) : "";
+                string attribution = p.QuoteAttribution == "below" ? p.HideTitle ? author : string.Join(", ", new[] { title, author }.WhereNonEmpty()) : "";
                 if (attribution.Length > 0) passage.Children.Add(new TextBlock { Text = (p.Theme is "terminal" ? "> " : "— ") + attribution, FontFamily = line.FontFamily, FontSize = fontSize * .55, TextWrapping = TextWrapping.Wrap, FlowDirection = direction, Foreground = Appearance.Brush(foreground, .8), Margin = new(0, p.Theme is "book" ? (ActualWidth <= 750 ? 16 : 24) : fontSize * .35, 0, 0), Effect = outline ? new DropShadowEffect { Color = Appearance.Color(dark ? "#1c1c1c" : "#dfdfdf"), BlurRadius = 12, ShadowDepth = 0, Opacity = 1, RenderingBias = RenderingBias.Performance } : null });
             }
         }
@@ -434,8 +431,7 @@ public sealed class ClockSurface : Canvas {
             } else passage.Children.Add(new Border { Height = size * .6 });
             Append(translation, p.Translation, size * .8);
         } else if (label.Length > 0) {
-            var text = new TextBlock { Text = label, FontSize = size * .5, TextWrapping = TextWrapping.Wrap, Foreground = Appearance.Brush(foreground, .75), Margin = new(0, 24, 0, 0), Effect = outlineForPhoto || outlineForPattern ? new DropShadowEffect { Color = Appearance.Color(dark ? "#1c1c1c" : "#dfdfdf"), BlurRadius = 12, ShadowDepth = 0, Opacity = 1, RenderingBias = RenderingBias.Performance } : null };
-            passage.Children.Add(text);
+            passage.Children.Add(new TextBlock { Text = label, FontSize = size * .5, TextWrapping = TextWrapping.Wrap, Foreground = Appearance.Brush(foreground, .75), Margin = new(0, 24, 0, 0), Effect = outlineForPhoto || outlineForPattern ? new DropShadowEffect { Color = Appearance.Color(dark ? "#1c1c1c" : "#dfdfdf"), BlurRadius = 12, ShadowDepth = 0, Opacity = 1, RenderingBias = RenderingBias.Performance } : null });
         }
         return passage;
     }
